@@ -300,7 +300,7 @@ namespace NTimeline
                   long endPos         = -1;
                   long startPos       = -1;
                   UInt32   nPropCont  = iPlayerApi.GetPropertyContainer();
-                  if (HasPauseBookmarkHit(a, endPos, startPos))
+                  if (HasPauseBookmarkHit(a, ref endPos, ref startPos))
                   {
                     if (iPlayerApi.GetProperty<long>(TProperty.LOOPMODE) == 0)
                     {
@@ -1080,10 +1080,10 @@ namespace NTimeline
         if (aAnnotation.iState != TAnnotationState.STOPPED)
         {
           ret = true;
+          aAnnotation.iState = TAnnotationState.STOPPED;
 
           if (aAnnotation.iType != TAnnotationType.SUBTITLE_SET)
           {
-            aAnnotation.iState = TAnnotationState.STOPPED;
             iPlayerApi.AsyncAnnotationCall(TAnnotationCallType.PAUSE, aAnnotation, 0);
           }
           else
@@ -1498,7 +1498,7 @@ namespace NTimeline
       {
         iPlayerApi.SetProperty(TProperty.FEATURES, ((Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) & 0xefff)));
       }
-      iPlayerApi.SetProperty(TProperty.FEATURE_PAUSE, (Int64)(aEnabled ? 1U : 0U));
+      iPlayerApi.SetProperty(TProperty.FEATURE_SPEAK_PAUSE, (Int64)(aEnabled ? 1U : 0U));
     }
 
     /// <summary>
