@@ -33,7 +33,7 @@ namespace NTimeline
             break;
 
           case TEventCall.PAUSE:
-            EventCall(TEventCall.STOP_SPEAK, aPropertyContainer);
+            StopSpeak();
             PauseAllAnnotation();
             iPlayerApi.SetProperty(TProperty.STATE, (Int64)TPlayerMode.NONE);
             DoFeaturePause();
@@ -41,8 +41,8 @@ namespace NTimeline
 
           case TEventCall.STOP:
           case TEventCall.CLEAR:
-            EventCall(TEventCall.STOP_SPEAK, aPropertyContainer);
-            EventCall(TEventCall.STOP_VOIP_RECORD, aPropertyContainer);
+            StopSpeak();
+            StopVoipRecord();
             StopAllAnnotation();
             iPlayerApi.SetProperty(TProperty.STATE, (Int64)TPlayerMode.NONE);
             DoFeatureStop();
