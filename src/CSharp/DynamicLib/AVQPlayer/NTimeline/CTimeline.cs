@@ -196,9 +196,7 @@ namespace NTimeline
         {
           lock (iAnnotationList)
           {
-            long a;
-
-            a = GetCurrentPos();
+            long a = GetCurrentPos();
 
             // Check everything which updates iPosition first (note: play case and record case for PROGRAM)
             bool flagTimer = false;
@@ -225,14 +223,10 @@ namespace NTimeline
               //note: record won't have begin/end other than record cut, so with voip colision this works fine.
               flagTimer = true;
               flagLength = true;
-              Int64 iLineLength;
-              Int64 iStudentRecLength;
-              Int64 iLineLengthVoip;
-              Int64 iVoipRecLength;
-              iLineLength = iPlayerApi.GetProperty<long>(TProperty.EVENT_LENGTH_STUDENT);
-              iStudentRecLength = GetRecLength();
-              iLineLengthVoip = iPlayerApi.GetProperty<long>(TProperty.EVENT_LENGTH_VOIP);
-              iVoipRecLength = GetRecLengthVoip();
+              Int64 iLineLength = iPlayerApi.GetProperty<long>(TProperty.EVENT_LENGTH_STUDENT);
+              Int64 iStudentRecLength = GetRecLength();
+              Int64 iLineLengthVoip = iPlayerApi.GetProperty<long>(TProperty.EVENT_LENGTH_VOIP);
+              Int64 iVoipRecLength = GetRecLengthVoip();
 
               if (iLineLengthVoip + iVoipRecLength > iLineLength + iStudentRecLength)
               {
@@ -399,8 +393,7 @@ namespace NTimeline
 
     private int GetNextAnnotationId()
     {
-      int result = ++iAnnotationIdCount;
-      return result;
+      return ++iAnnotationIdCount;
     }
 
     private bool AnnotationsWaitingForCreate()
@@ -418,7 +411,7 @@ namespace NTimeline
     /// </summary>
     private void RaiseEventTimelineInfo()
     {
-      TimelineInfo timelineInfo = null;
+      TimelineInfo timelineInfo;
       // Loop through all the current annotations and set up the timeline status
       lock (iAnnotationList)
       {
@@ -479,15 +472,12 @@ namespace NTimeline
 
     private void SplitMoveAnnotationsVoiceInsert(CAnnotation SplittingAnnotation)
     {
-      CAnnotation workAnnotation;
-      CAnnotation newAnnotation;
       lock (iAnnotationList)
       {
         List<CAnnotation> newAnnotations = new List<CAnnotation>();
         // OTK-3736: move all the Program/Student track annotations to the right after the split position
-        foreach (CAnnotation anAnno in iAnnotationList)
+        foreach (CAnnotation workAnnotation in iAnnotationList)
         {
-          workAnnotation = anAnno;
           if (workAnnotation.iId == SplittingAnnotation.iId)
           {
             continue;
@@ -503,7 +493,7 @@ namespace NTimeline
             // Split annotation since the Splitting annotation cuts an existing annotation - OTK-3736
             if (workAnnotation.iStartPos + workAnnotation.iPeriod > SplittingAnnotation.iStartPos)
             {
-              newAnnotation = new CAnnotation(GetNextAnnotationId());
+              CAnnotation newAnnotation = new CAnnotation(GetNextAnnotationId());
               newAnnotation.iFilename = workAnnotation.iFilename;
               newAnnotation.iType = workAnnotation.iType;
 
@@ -521,9 +511,8 @@ namespace NTimeline
             UpdateGraphTimingInfo(workAnnotation);
           }
         }
-        foreach (CAnnotation anAnno in newAnnotations)
+        foreach (CAnnotation newAnnotation in newAnnotations)
         {
-          newAnnotation = anAnno;
           iAnnotationListToBeCreated.Add(newAnnotation);
           // OTK-3811
           UInt32 nPropCont = iPlayerApi.GetPropertyContainer();
@@ -536,16 +525,13 @@ namespace NTimeline
 
     private void SplitCutStudentTrackAnnotations(CAnnotation SplittingAnnotation)
     {
-      CAnnotation workAnnotation;
-      CAnnotation newAnnotation;
       lock (iAnnotationList)
       {
         List<CAnnotation> deleteAnnotations = new List<CAnnotation>();
         List<CAnnotation> newAnnotations = new List<CAnnotation>();
         // OTK-3736: move all the Student track annotations that overlap the Cut section to the left
-        foreach (CAnnotation anAnno in iAnnotationList)
+        foreach (CAnnotation workAnnotation in iAnnotationList)
         {
-          workAnnotation = anAnno;
           if (workAnnotation.iType != TAnnotationType.STUDENT)
           {
             continue;
@@ -576,7 +562,7 @@ namespace NTimeline
             // Split annotation since the Splitting annotation cuts an existing annotation - OTK-3736
             if (workAnnotation.iStartPos + workAnnotation.iPeriod > (SplittingAnnotation.iStartPos + SplittingAnnotation.iPeriod))
             {
-              newAnnotation = new CAnnotation(GetNextAnnotationId());
+              CAnnotation newAnnotation = new CAnnotation(GetNextAnnotationId());
               newAnnotation.iFilename = workAnnotation.iFilename;
               newAnnotation.iType = workAnnotation.iType;
 
@@ -602,16 +588,14 @@ namespace NTimeline
             UpdateGraphTimingInfo(workAnnotation);
           }
         }
-        foreach (CAnnotation anAnno in deleteAnnotations)
+        foreach (CAnnotation workAnnotation in deleteAnnotations)
         {
-          workAnnotation = anAnno;
           UInt32 nPropCont = iPlayerApi.GetPropertyContainer();
           iPlayerApi.SetProperty(TProperty.EVENT_STUDENT_EDIT_ID, (Int64)(workAnnotation.iId), nPropCont);
           iPlayerApi.EventCall(TEventCall.DELETE_STUDENT_ANNOT_AFTER_EDIT, nPropCont);
         }
-        foreach (CAnnotation anAnno in newAnnotations)
+        foreach (CAnnotation newAnnotation in newAnnotations)
         {
-          newAnnotation = anAnno;
           iAnnotationListToBeCreated.Add(newAnnotation);
           UInt32 nPropCont = iPlayerApi.GetPropertyContainer();
           iPlayerApi.SetProperty(TProperty.EVENT_ID, newAnnotation, nPropCont);
@@ -709,12 +693,10 @@ namespace NTimeline
 
     private void ShowActiveAnnotation(Int64 aPosition)
     {
-      CAnnotation anAnno;
       lock (iAnnotationList)
       {
-        foreach (CAnnotation anAnno2 in iAnnotationList)
+        foreach (CAnnotation anAnno in iAnnotationList)
         {
-          anAnno = anAnno2;
           if ((anAnno.iType != TAnnotationType.STUDENT) && (IsActiveAnnotation(anAnno, aPosition)) && (anAnno.iState == TAnnotationState.ACTIVE))
           {
             ShowAnnotation(anAnno);
@@ -728,12 +710,10 @@ namespace NTimeline
     /// </summary>
     private void ShowCurrentAnnotations(Int64 aPosition)
     {
-      CAnnotation anAnno;
       lock (iAnnotationList)
       {
-        foreach (CAnnotation anAnno2 in iAnnotationList)
+        foreach (CAnnotation anAnno in iAnnotationList)
         {
-          anAnno = anAnno2;
           if ((anAnno.iType != TAnnotationType.STUDENT) && (IsActiveAnnotation(anAnno, aPosition)) && (anAnno.iState != TAnnotationState.OUT_SLIDE))
           {
             ShowAnnotation(anAnno);
@@ -744,12 +724,10 @@ namespace NTimeline
     
     private void StartActiveAnnotation(Int64 aPosition)
     {
-      CAnnotation anAnno;
       lock (iAnnotationList)
       {
-        foreach (CAnnotation anAnno2 in iAnnotationList)
+        foreach (CAnnotation anAnno in iAnnotationList)
         {
-          anAnno = anAnno2;
           if (IsActiveAnnotation(anAnno, aPosition))
           {
             // make sure we don't restart student track annotation when recording, this can happen
@@ -770,12 +748,10 @@ namespace NTimeline
 
     private void SeekActiveAnnotation(Int64 aPosition)
     {
-      CAnnotation anAnno;
       lock (iAnnotationList)
       {
-        foreach (CAnnotation anAnno2 in iAnnotationList)
+        foreach (CAnnotation anAnno in iAnnotationList)
         {
-          anAnno = anAnno2;
           if (IsActiveAnnotation(anAnno, aPosition))
           {
             SeekAnnotation(anAnno, aPosition);
@@ -789,12 +765,10 @@ namespace NTimeline
     /// </summary>
     private void RestartActiveAnnotations(Int64 aPosition)
     {
-      CAnnotation anAnno;
       lock (iAnnotationList)
       {
-        foreach (CAnnotation anAnno2 in iAnnotationList)
+        foreach (CAnnotation anAnno in iAnnotationList)
         {
-          anAnno = anAnno2;
           if (IsActiveAnnotation(anAnno, aPosition) && (anAnno.iState == TAnnotationState.ACTIVE))
           {
             // make sure we don't restart student track annotation when recording
@@ -813,12 +787,10 @@ namespace NTimeline
     
     private void StopUnactiveAnnotation(Int64 aPosition)
     {
-      CAnnotation anAnno;
       lock (iAnnotationList)
       {
-        foreach (CAnnotation anAnno2 in iAnnotationList)
+        foreach (CAnnotation anAnno in iAnnotationList)
         {
-          anAnno = anAnno2;
           if (!IsActiveAnnotation(anAnno, aPosition))
           {
             StopAnnotation(anAnno);
@@ -829,12 +801,10 @@ namespace NTimeline
 
     private void HideUnactiveAnnotation(Int64 aPosition)
     {
-      CAnnotation anAnno;
       lock (iAnnotationList)
       {
-        foreach (CAnnotation anAnno2 in iAnnotationList)
+        foreach (CAnnotation anAnno in iAnnotationList)
         {
-          anAnno = anAnno2;
           if (!IsActiveAnnotation(anAnno, aPosition))
           {
             HideAnnotation(anAnno);
@@ -845,12 +815,10 @@ namespace NTimeline
 
     public void CloseAllAnnotations()
     {
-      CAnnotation anAnno;
       lock (iAnnotationList)
       {
-        foreach (CAnnotation anAnno2 in iAnnotationList)
+        foreach (CAnnotation anAnno in iAnnotationList)
         {
-          anAnno = anAnno2;
           CloseAnnotation(anAnno);
         }
       }
@@ -858,12 +826,10 @@ namespace NTimeline
 
     private void HideAllAnnotation()
     {
-      CAnnotation anAnno;
       lock (iAnnotationList)
       {
-        foreach (CAnnotation anAnno2 in iAnnotationList)
+        foreach (CAnnotation anAnno in iAnnotationList)
         {
-          anAnno = anAnno2;
           HideAnnotation(anAnno);
         }
       }
@@ -871,12 +837,10 @@ namespace NTimeline
 
     private void StopAllAnnotation()
     {
-      CAnnotation anAnno;
       lock (iAnnotationList)
       {
-        foreach (CAnnotation anAnno2 in iAnnotationList)
+        foreach (CAnnotation anAnno in iAnnotationList)
         {
-          anAnno = anAnno2;
           StopAnnotation(anAnno);
         }
       }
@@ -884,12 +848,10 @@ namespace NTimeline
 
     private void PauseAllAnnotation()
     {
-      CAnnotation anAnno;
       lock (iAnnotationList)
       {
-        foreach (CAnnotation anAnno2 in iAnnotationList)
+        foreach (CAnnotation anAnno in iAnnotationList)
         {
-          anAnno = anAnno2;
           PauseAnnotation(anAnno);
         }
       }
@@ -897,12 +859,10 @@ namespace NTimeline
     
     private void StopAllStudentAnnotation()
     {
-      CAnnotation anAnno;
       lock (iAnnotationList)
       {
-        foreach (CAnnotation anAnno2 in iAnnotationList)
+        foreach (CAnnotation anAnno in iAnnotationList)
         {
-          anAnno = anAnno2;
           if (anAnno.iType == TAnnotationType.STUDENT)
           {
             StopAnnotation(anAnno);
@@ -1008,9 +968,7 @@ namespace NTimeline
           {
             if (aAnnotation.iType != TAnnotationType.SUBTITLE_SET)
             {
-              Int64 iOffset;
-
-              iOffset = aAnnotation.iSeekPosition;
+              Int64 iOffset = aAnnotation.iSeekPosition;
               if (aPosition > aAnnotation.iStartPos)
               {
                 iOffset = aAnnotation.iSeekPosition + aPosition - aAnnotation.iStartPos;
@@ -1105,8 +1063,7 @@ namespace NTimeline
         {
           return;  // OTK-3473
         }
-        Int64 iOffset;
-        iOffset = aAnnotation.iSeekPosition;
+        Int64 iOffset = aAnnotation.iSeekPosition;
         if (aPosition > aAnnotation.iStartPos)
         {
           iOffset = aAnnotation.iSeekPosition + aPosition - aAnnotation.iStartPos;
@@ -1265,7 +1222,6 @@ namespace NTimeline
     private void UpdateTimelineLength()
     {
       long curlength;
-      CAnnotation tmpAnnototation;
 
       lock (iAnnotationList)
       {
@@ -1276,23 +1232,21 @@ namespace NTimeline
 
         foreach (CAnnotation anAnno in annotationsList)
         {
-          tmpAnnototation = anAnno;
           // AVQ908 - image have period -1 for display over the entire duration, wherever line is, in the case of subtitle set we have to check inside them
-          if ((tmpAnnototation.iType == TAnnotationType.SUBTITLE_SET))           
+          if ((anAnno.iType == TAnnotationType.SUBTITLE_SET))           
           {
-            Subtitle subt;
-            for (Int16 i = 0; i < tmpAnnototation.iSubtitles.Count; i++)
+            for (Int16 i = 0; i < anAnno.iSubtitles.Count; i++)
             {
-              subt = tmpAnnototation.iSubtitles.GetByIndex(i);
+              Subtitle subt = anAnno.iSubtitles.GetByIndex(i);
               if (curlength < subt.End.Time)
               {
                 curlength = subt.End.Time;
               }
             }
           } // AVQ908
-          else if (tmpAnnototation.iPeriod >= 0)
+          else if (anAnno.iPeriod >= 0)
           {
-            Int64 endPos = tmpAnnototation.iStartPos + tmpAnnototation.iPeriod;
+            Int64 endPos = anAnno.iStartPos + anAnno.iPeriod;
             if (endPos > curlength)
             {
               curlength = endPos;
@@ -1314,27 +1268,24 @@ namespace NTimeline
 
     public bool GetProgramWaveform(ref TGraphData data)
     {
-      bool resultvar = GetWaveformUnsafe(ref data, TTrackConvert.PROGRAM);
-      return resultvar;
+      return GetWaveformUnsafe(ref data, TTrackConvert.PROGRAM);
     }
 
     public bool GetStudentWaveform(ref TGraphData data)
     {
-      bool resultvar = GetWaveformUnsafe(ref data, TTrackConvert.STUDENT);
-      return resultvar;
+      return GetWaveformUnsafe(ref data, TTrackConvert.STUDENT);
     }
 
     private void UpdateGraphTimingInfo(CAnnotation aAnno)
     {
       lock (listGraphInfo)
       {
-        CAnnotationGraphInfo info = null;
         int index = listGraphInfo.IndexOf(new CAnnotationGraphInfo(aAnno));
         if (index == -1)
         {
           return;
         }
-        info = listGraphInfo[index];
+        CAnnotationGraphInfo info = listGraphInfo[index];
         info.iStartPos = aAnno.iStartPos;
         info.iPeriod = aAnno.iPeriod;
         info.iSeekPos = aAnno.iSeekPosition;
@@ -1352,17 +1303,13 @@ namespace NTimeline
 
     private void GenerateAnnotationWaveformData(CAnnotation aAnnotation)
     {
-      CAnnotationGraphInfo gInfo = null;
-      CDxShHelper swc = null;
-      gInfo = new CAnnotationGraphInfo(aAnnotation);
+      CAnnotationGraphInfo gInfo = new CAnnotationGraphInfo(aAnnotation);
 
-      swc = new CDxShHelper(gInfo, aAnnotation.iFilename, aAnnotation.iId, 
+      CDxShHelper swc = new CDxShHelper(gInfo, aAnnotation.iFilename, aAnnotation.iId, 
           new GraphCallBack(AnnotationWaveformDataReady));
       
       double silenceMs = iPlayerApi.GetProperty<long>(TProperty.GRAPH_DATA_SILENCE);
-      object [] args = new object[2];
-      args[0] = swc;
-      args[1] = silenceMs;
+      object [] args = new object[] { swc, silenceMs };
 
       audioGraphQueue.Queue(new delegateGenerateAnnotationWaveformData(GenerateAnnotationWaveformDataThreadProc), args);   // OTK-3857 based on PlayerActiveX code  // OTK-4102
     }
@@ -1378,10 +1325,9 @@ namespace NTimeline
 
     private void AnnotationWaveformDataReady(short [] mdata, CAnnotationGraphInfo aGraphInfo, CAnnotationGraphInfo aGraphPart, ref bool bCancelGraph)
     {
-      CAnnotation anno = null;
       if (mdata != null)
       {
-        anno = GetAnnotation(aGraphInfo.iId);
+        CAnnotation anno = GetAnnotation(aGraphInfo.iId);
         if (anno == null)
         {
           bCancelGraph = true;
@@ -1396,26 +1342,14 @@ namespace NTimeline
         }
 
         aGraphInfo.iOrigSeekPos = aGraphInfo.iSeekPos;
-        Int64 index;
-        byte valid;
-        Int64 size;
         int alloc = (int)((aGraphInfo.iPeriod + 200L) / 100);
         if (aGraphInfo.iData == null)
         {
           aGraphInfo.iData = new short[alloc];
         }
-        size = Math.Min((aGraphPart.iPeriod / 100), mdata.Length);
-        index = (aGraphPart.iSeekPos - aGraphInfo.iSeekPos) / 100;
-        if (index >= 0 && index + size <= aGraphInfo.iData.Length)
-        {
-          valid = 1;
-        }
-        else
-        {
-          valid = 0;
-        }
-
-        System.Diagnostics.Debug.Assert(valid != 0);
+        Int64 size = Math.Min((aGraphPart.iPeriod / 100), mdata.Length);
+        Int64 index = (aGraphPart.iSeekPos - aGraphInfo.iSeekPos) / 100;
+        System.Diagnostics.Debug.Assert(index >= 0 && index + size <= aGraphInfo.iData.Length);
 
         lock (listGraphInfo)
         {
@@ -1912,13 +1846,8 @@ namespace NTimeline
     // Bookmark related functions -> TEMPORARY
     public void  EnablePauseBookmark(Int64 start, Int64 end)
     {
-      long[] bookmark = null;
       listPauseBookmarks.Clear();
-
-      bookmark = new long[2];
-      bookmark[0] = start;
-      bookmark[1] = end;
-      listPauseBookmarks.Add(bookmark);
+      listPauseBookmarks.Add(new long[] { start, end });
     }
 
     public void  DisablePauseBookmarks()
@@ -1955,15 +1884,13 @@ namespace NTimeline
 
     public List<IAnnotation> GetAnnotations()
     {
-      List<IAnnotation> annotationList = null;
+      List<IAnnotation> annotationList;
       lock (iAnnotationList)
       {
         annotationList = new List<IAnnotation>();
-        CAnnotation annotation;
         foreach (CAnnotation anAnnot in iAnnotationList)
         {
-          annotation = anAnnot;
-          annotationList.Add(annotation);
+          annotationList.Add(anAnnot);
         }
       }
       return annotationList;
@@ -1971,12 +1898,8 @@ namespace NTimeline
 
     private BinaryWriter _WaveHeaderOUT(string strPath, int a_Len, short a_Channels, int a_SampleRate, short a_BitsPerSample)
     {
-      BinaryWriter result = null;
-      FileStream bw = null;
-
-      result = null;
-      bw     = new FileStream(strPath, FileMode.Create, FileAccess.Write);  // OTK-3857
-      result = new BinaryWriter(bw);  
+      FileStream bw = new FileStream(strPath, FileMode.Create, FileAccess.Write);  // OTK-3857
+      BinaryWriter result = new BinaryWriter(bw);
 
       result.Write('R');
       result.Write('I');
@@ -2017,12 +1940,8 @@ namespace NTimeline
     private unsafe BinaryReader _WaveHeaderIN(string strPath, int* a_Len, int* a_Channels, int* a_SampleRate, int* a_BitsPerSample)
     {
       // OTK-3857
-      FileStream fs = null;
-
-      BinaryReader result = null;
-
-      fs     = new FileStream(strPath, FileMode.Open, FileAccess.Read);
-      result = new BinaryReader(fs);
+      FileStream fs = new FileStream(strPath, FileMode.Open, FileAccess.Read);
+      BinaryReader result = new BinaryReader(fs);
 
       fs.Position = 22;
       *a_Channels = result.ReadInt16();
