@@ -150,7 +150,7 @@ namespace NTimeline
       iAnnotationList              = null;
       iAnnotationListToBeCreated   = null;
 
-      ((IDisposable)audioGraphQueue).Dispose();   // OTK-4102
+      audioGraphQueue.Dispose();   // OTK-4102
       audioGraphQueue = null;
 
       GC.SuppressFinalize(this);
@@ -369,7 +369,7 @@ namespace NTimeline
     private void UpdateCurrentPos(Int64 aCurrentPos)
     {
       // OTK-3969
-      long position = (long)((double)(Single)aCurrentPos / iPlayRate);  // Current time from PlayerActiveX
+      long position = (long)(aCurrentPos / iPlayRate);  // Current time from PlayerActiveX
       
       DateTime now = System.DateTime.Now;
       DateTime updatedTime = new DateTime(now.Ticks - position * 10000L); // Original code in PlayerActiveX Seek function 
@@ -1137,7 +1137,7 @@ namespace NTimeline
       }
       else
       {
-        result = (int)(recLengthInBytes / 2d / (double)mRecordSampleRate * 1000);
+        result = (int)(recLengthInBytes / 2d / mRecordSampleRate * 1000);
       }
       
       return result;
@@ -1148,21 +1148,21 @@ namespace NTimeline
       // Disk-Full: This error should code should get copied back
       if (aError == TError.ERR_DISK_FULL)
       {
-        iPlayerApi.SetProperty(TProperty.ERROR, (Int64)(int)(aError));
+        iPlayerApi.SetProperty(TProperty.ERROR, (Int64)aError);
         iPlayerApi.SetProperty(TProperty.ERROR_TEXT, "ERROR: Disk full");
         iPlayerApi.AsyncEventCallback(TEventCallback.ERROR);
       }
 
       if (aError == TError.ERR_WAVEFILESIZE_TOO_BIG)
       {
-        iPlayerApi.SetProperty(TProperty.ERROR, (Int64)(int)(aError));
+        iPlayerApi.SetProperty(TProperty.ERROR, (Int64)aError);
         iPlayerApi.SetProperty(TProperty.ERROR_TEXT, "ERROR: Wav file size too big");
         iPlayerApi.AsyncEventCallback(TEventCallback.ERRORNUM);
       }
 
       if (aError == TError.ERR_VOICE_RECORD_INIT)
       {
-        iPlayerApi.SetProperty(TProperty.ERROR, (Int64)(int)(aError));
+        iPlayerApi.SetProperty(TProperty.ERROR, (Int64)aError);
         iPlayerApi.SetProperty(TProperty.ERROR_TEXT, "ERROR: Cant' Start Recording");
         iPlayerApi.AsyncEventCallback(TEventCallback.ERROR);
         iPlayerApi.AsyncEventCallback(TEventCallback.ERRORNUM);
@@ -1184,7 +1184,7 @@ namespace NTimeline
       }
       else
       {
-        result = (int)((recLengthInBytesVoip / 2d) / (double)mRecordSampleRateVoip * 1000);
+        result = (int)((recLengthInBytesVoip / 2d) / mRecordSampleRateVoip * 1000);
       }
 
       return result;
@@ -1195,21 +1195,21 @@ namespace NTimeline
       // Disk-Full: This error should code should get copied back
       if (aError == TError.ERR_DISK_FULL)
       {
-        iPlayerApi.SetProperty(TProperty.ERROR, (Int64)(int)(aError));
+        iPlayerApi.SetProperty(TProperty.ERROR, (Int64)aError);
         iPlayerApi.SetProperty(TProperty.ERROR_TEXT, "ERROR: Disk full");
         iPlayerApi.AsyncEventCallback(TEventCallback.ERROR);
       }
 
       if (aError == TError.ERR_WAVEFILESIZE_TOO_BIG)
       {
-        iPlayerApi.SetProperty(TProperty.ERROR, (Int64)(int)(aError));
+        iPlayerApi.SetProperty(TProperty.ERROR, (Int64)aError);
         iPlayerApi.SetProperty(TProperty.ERROR_TEXT, "ERROR: Wav file size too big");
         iPlayerApi.AsyncEventCallback(TEventCallback.ERRORNUM);
       }
 
       if (aError == TError.ERR_VOICE_RECORD_INIT)
       {
-        iPlayerApi.SetProperty(TProperty.ERROR, (Int64)(int)(aError));
+        iPlayerApi.SetProperty(TProperty.ERROR, (Int64)aError);
         iPlayerApi.SetProperty(TProperty.ERROR_TEXT, "ERROR: Cant' Start Recording");
         iPlayerApi.AsyncEventCallback(TEventCallback.ERROR);
         iPlayerApi.AsyncEventCallback(TEventCallback.ERRORNUM);
@@ -1409,11 +1409,11 @@ namespace NTimeline
       // PLAY Pause
       if (aEnabled)
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, (Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) | 0x00000800));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) | 0x00000800);
       }
       else
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, ((Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) & 0xf7ff)));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) & 0xf7ff);
       }
       iPlayerApi.SetProperty(TProperty.FEATURE_PAUSE, (Int64)(aEnabled ? 1U : 0U));
     }
@@ -1426,11 +1426,11 @@ namespace NTimeline
       // Speak Pause
       if (aEnabled)
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, (Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) | 0x00001000));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) | 0x00001000);
       }
       else
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, ((Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) & 0xefff)));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) & 0xefff);
       }
       iPlayerApi.SetProperty(TProperty.FEATURE_SPEAK_PAUSE, (Int64)(aEnabled ? 1U : 0U));
     }
@@ -1442,11 +1442,11 @@ namespace NTimeline
     {
       if (aEnabled)
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, (Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) | 0x00000002));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) | 0x00000002);
       }
       else
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, ((Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) & 0xfffd)));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) & 0xfffd);
       }
 
       iPlayerApi.SetProperty(TProperty.FEATURE_PLAY, (Int64)(aEnabled ? 1U : 0U));
@@ -1459,11 +1459,11 @@ namespace NTimeline
     {
       if (aEnabled)
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, (Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) | 0x00000004));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) | 0x00000004);
       }
       else
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, ((Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) & 0xfffb)));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) & 0xfffb);
       }
 
       iPlayerApi.SetProperty(TProperty.FEATURE_STOP, (Int64)(aEnabled ? 1U : 0U));
@@ -1476,11 +1476,11 @@ namespace NTimeline
     {
       if (aEnabled)
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, (Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) | 0x00000010));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) | 0x00000010);
       }
       else
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, ((Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) & 0xffef)));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) & 0xffef);
       }
 
       iPlayerApi.SetProperty(TProperty.FEATURE_RECAP, (Int64)(aEnabled ? 1U : 0U));
@@ -1493,11 +1493,11 @@ namespace NTimeline
     {
       if (aEnabled)
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, (Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) | 0x00000020));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) | 0x00000020);
       }
       else
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, ((Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) & 0xffdf)));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) & 0xffdf);
       }
 
       iPlayerApi.SetProperty(TProperty.FEATURE_SPEAK, (Int64)(aEnabled ? 1U : 0U));
@@ -1510,11 +1510,11 @@ namespace NTimeline
     {
       if (aEnabled)
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, (Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) | 0x00000040));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) | 0x00000040);
       }
       else
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, ((Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) & 0xffbf)));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) & 0xffbf);
       }
 
       iPlayerApi.SetProperty(TProperty.FEATURE_OPEN, (Int64)(aEnabled ? 1U : 0U));
@@ -1527,11 +1527,11 @@ namespace NTimeline
     {
       if (aEnabled)
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, (Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) | 0x00000080));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) | 0x00000080);
       }
       else
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, ((Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) & 0xff7f)));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) & 0xff7f);
       }
 
       iPlayerApi.SetProperty(TProperty.FEATURE_SAVE, (Int64)(aEnabled ? 1U : 0U));
@@ -1544,11 +1544,11 @@ namespace NTimeline
     {
       if (aEnabled)
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, (Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) | 0x00000100));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) | 0x00000100);
       }
       else
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, ((Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) & 0xfeff)));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) & 0xfeff);
       }
 
       iPlayerApi.SetProperty(TProperty.FEATURE_NEW, (Int64)(aEnabled ? 1U : 0U));
@@ -1561,11 +1561,11 @@ namespace NTimeline
     {
       if (aEnabled)
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, (Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) | 0x00000200));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) | 0x00000200);
       }
       else
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, ((Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) & 0xfdff)));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) & 0xfdff);
       }
 
       iPlayerApi.SetProperty(TProperty.FEATURE_CAN_CLOSE, (Int64)(aEnabled ? 1U : 0U));
@@ -1577,11 +1577,11 @@ namespace NTimeline
     {
       if (aEnabled)
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, (Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) | 0x00000400));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) | 0x00000400);
       }
       else
       {
-        iPlayerApi.SetProperty(TProperty.FEATURES, ((Int64)(((Int32)(iPlayerApi.GetProperty<long>(TProperty.FEATURES))) & 0xfbff)));
+        iPlayerApi.SetProperty(TProperty.FEATURES, iPlayerApi.GetProperty<long>(TProperty.FEATURES) & 0xfbff);
       }
 
       iPlayerApi.SetProperty(TProperty.FEATURE_ADD_REMOVE_ANNOTS, (Int64)(aEnabled ? 1U : 0U));
@@ -1602,7 +1602,7 @@ namespace NTimeline
 
       if (iPlayerApi.GetProperty<long>(TProperty.POSITION_INVALID) == 1)
       {
-        iTimer.Interval = (double)iPlayerApi.GetProperty<long>(TProperty.TIMELINE_UPDATE_INTERVAL);
+        iTimer.Interval = iPlayerApi.GetProperty<long>(TProperty.TIMELINE_UPDATE_INTERVAL);
         
         if (iUpdateLength)
         {
@@ -1871,7 +1871,7 @@ namespace NTimeline
             continue;
           }
 
-          return (Int64)anAnno.iStartPos;
+          return anAnno.iStartPos;
         }
         return -1;
       }
