@@ -17,12 +17,12 @@ namespace NTimeline
     private class BufferedAddItem
     {
       public CAnnotation  annotation;
-      public UInt32       properties;
+      public UInt32       propertyContainer;
 
-      public BufferedAddItem(CAnnotation a, UInt32 p)
+      public BufferedAddItem(CAnnotation aAnnotation, UInt32 aPropertyContainer)
       {
-        annotation = a;
-        properties = p;
+        annotation        = aAnnotation;
+        propertyContainer = aPropertyContainer;
       }
     }
 
@@ -31,7 +31,7 @@ namespace NTimeline
     private bool                        isInsertRecRunning;
     private bool                        exited;
     private IPlayerApiTimeline          iPlayerApi;
-    private TSpeakMode                  iSpeakEffect;
+    private TSpeakMode                  iSpeakMode;
     private TPlayerMode                 iSpeakPlain;
     private int                         iVoipRecording;
     private float                       iPlayRate;
@@ -45,7 +45,7 @@ namespace NTimeline
     private ArrayList                   listPauseBookmarks;
     public long                         iSpeakCount;
     private System.Timers.Timer         iTimer;
-    private DateTime                    iStartPos;                  // OTK-3366
+    private DateTime                    iStartTime;                  // OTK-3366
     private bool                        iTimerEnabled;
     private bool                        iGraphData;
     private bool                        iAutoplayed;
@@ -196,7 +196,7 @@ namespace NTimeline
         {
           lock (iAnnotationList)
           {
-            long a = GetCurrentPos();
+            long currentPos = GetCurrentPos();
 
             // Check everything which updates iPosition first (note: play case and record case for PROGRAM)
             bool flagTimer = false;
@@ -206,14 +206,14 @@ namespace NTimeline
               //If in playback mode, position is determined by time
               //note: record won't have begin/end other than record cut, so with voip colision this works fine.
               flagTimer = true;
-              a = (Int64)(a * iPlayRate);   // OTK-3969
-              if (a > iPlayerApi.GetProperty<long>(TProperty.LENGTH))
+              currentPos = (Int64)(currentPos * iPlayRate);   // OTK-3969
+              if (currentPos > iPlayerApi.GetProperty<long>(TProperty.LENGTH))
               {
                 iPlayerApi.SetProperty(TProperty.POSITION, iPlayerApi.GetProperty<long>(TProperty.LENGTH));
               }
               else
               {
-                iPlayerApi.SetProperty(TProperty.POSITION, a);
+                iPlayerApi.SetProperty(TProperty.POSITION, currentPos);
               }
               UpdatePosition(false);
             }
@@ -286,15 +286,15 @@ namespace NTimeline
                 //Reset
                 iPlayerApi.SetProperty(TProperty.TEXT_ANNOTS, 0L);
 
-                StopUnactiveAnnotation(a);
+                StopUnactiveAnnotation(currentPos);
                 if (!isInsertRecRunning)
                 {
-                  HideUnactiveAnnotation(a);
+                  HideUnactiveAnnotation(currentPos);
                   // Check for the pause bookmark first and pause the player if required
                   long endPos         = -1;
                   long startPos       = -1;
                   UInt32   nPropCont  = iPlayerApi.GetPropertyContainer();
-                  if (HasPauseBookmarkHit(a, ref endPos, ref startPos))
+                  if (HasPauseBookmarkHit(currentPos, ref endPos, ref startPos))
                   {
                     if (iPlayerApi.GetProperty<long>(TProperty.LOOPMODE) == 0)
                     {
@@ -309,7 +309,7 @@ namespace NTimeline
                       EventCall(TEventCall.UPDATE_MANUAL_POSITION, nPropCont);
                     }
                   }
-                  else if (false == flagLength && (a >= iPlayerApi.GetProperty<long>(TProperty.END_POS)))
+                  else if (false == flagLength && (currentPos >= iPlayerApi.GetProperty<long>(TProperty.END_POS)))
                   {
                     if (iPlayerApi.GetProperty<long>(TProperty.LOOPMODE) == 0)
                     {
@@ -325,7 +325,7 @@ namespace NTimeline
                   }
                   else
                   {
-                    StartActiveAnnotation(a);
+                    StartActiveAnnotation(currentPos);
                   }
                 }
               }
@@ -372,8 +372,7 @@ namespace NTimeline
       long position = (long)(aCurrentPos / iPlayRate);  // Current time from PlayerActiveX
       
       DateTime now = System.DateTime.Now;
-      DateTime updatedTime = new DateTime(now.Ticks - position * 10000L); // Original code in PlayerActiveX Seek function 
-      iStartPos = updatedTime;
+      iStartTime = new DateTime(now.Ticks - position * TimeSpan.TicksPerMillisecond); // Original code in PlayerActiveX Seek function
       // OTK-3969
     }
 
@@ -385,7 +384,7 @@ namespace NTimeline
       Int64 lCurrentPos;
 
       DateTime now = System.DateTime.Now;
-      System.TimeSpan span = new System.TimeSpan(now.Ticks - iStartPos.Ticks);   // Time elasped from the (original clcik + Initial pos used to update) OTK-3969
+      System.TimeSpan span = new System.TimeSpan(now.Ticks - iStartTime.Ticks);   // Time elasped from the (original clcik + Initial pos used to update) OTK-3969
       lCurrentPos = (Int64)(span.TotalMilliseconds); // Time elasped used to update current position
       
       return lCurrentPos;
@@ -1305,11 +1304,11 @@ namespace NTimeline
     {
       CAnnotationGraphInfo gInfo = new CAnnotationGraphInfo(aAnnotation);
 
-      CDxShHelper swc = new CDxShHelper(gInfo, aAnnotation.iFilename, aAnnotation.iId, 
+      CDxShHelper graphHelper = new CDxShHelper(gInfo, aAnnotation.iFilename, aAnnotation.iId, 
           new GraphCallBack(AnnotationWaveformDataReady));
       
       double silenceMs = iPlayerApi.GetProperty<long>(TProperty.GRAPH_DATA_SILENCE);
-      object [] args = new object[] { swc, silenceMs };
+      object [] args = new object[] { graphHelper, silenceMs };
 
       audioGraphQueue.Queue(new delegateGenerateAnnotationWaveformData(GenerateAnnotationWaveformDataThreadProc), args);   // OTK-3857 based on PlayerActiveX code  // OTK-4102
     }
@@ -1898,8 +1897,8 @@ namespace NTimeline
 
     private BinaryWriter _WaveHeaderOUT(string strPath, int a_Len, short a_Channels, int a_SampleRate, short a_BitsPerSample)
     {
-      FileStream bw = new FileStream(strPath, FileMode.Create, FileAccess.Write);  // OTK-3857
-      BinaryWriter result = new BinaryWriter(bw);
+      FileStream stream = new FileStream(strPath, FileMode.Create, FileAccess.Write);  // OTK-3857
+      BinaryWriter result = new BinaryWriter(stream);
 
       result.Write('R');
       result.Write('I');

@@ -303,7 +303,7 @@ namespace NTimeline
     // Recording: mono 16-bit PCM into a temporary WAV file
     private void StartSpeak(UInt32 aPropertyContainer)
     {
-      iSpeakEffect = (TSpeakMode)iPlayerApi.GetProperty<long>(TProperty.SPEAK_MODE, aPropertyContainer);
+      iSpeakMode = (TSpeakMode)iPlayerApi.GetProperty<long>(TProperty.SPEAK_MODE, aPropertyContainer);
       try
       {
         lock (oRecordingLock)
@@ -313,7 +313,7 @@ namespace NTimeline
           recLengthInBytes = 0;
           isrecrunning     = true;
         }
-        isInsertRecRunning = (iSpeakEffect == TSpeakMode.INSERT);
+        isInsertRecRunning = (iSpeakMode == TSpeakMode.INSERT);
         iSpeakCount++;
         iPlayerApi.SetProperty(TProperty.EVENT_LENGTH_STUDENT, iPlayerApi.GetProperty<long>(TProperty.POSITION));
         StopAllStudentAnnotation();
@@ -360,7 +360,7 @@ namespace NTimeline
       }
       foreach (BufferedAddItem item in listBufferedAnnotationsForVoiceInsert)
       {
-        AddAnnotation(item.annotation, item.properties);
+        AddAnnotation(item.annotation, item.propertyContainer);
       }
       listBufferedAnnotationsForVoiceInsert.Clear();
       iPlayerApi.SetProperty(TProperty.STATE, (Int64)TPlayerMode.NONE);
