@@ -82,7 +82,7 @@ namespace NDxShHelper
           {
             peak = Math.Max(peak, Math.Abs(buffer[i]));
           }
-          result[level] = (short)Math.Min(32767f, peak * 32767f);
+          result[level] = (short)Math.Min(Int16.MaxValue, peak * Int16.MaxValue);
         }
       }
       return result;
